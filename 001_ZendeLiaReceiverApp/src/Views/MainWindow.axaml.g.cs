@@ -1,0 +1,123 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+
+namespace ZendeLia.Receiver.App.Views {
+    public partial class MainWindow : Window {
+
+        private static Control BuildActiveTransferItem() {
+            var grid = new Grid {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                RowDefinitions = new RowDefinitions("Auto,Auto"),
+                RowSpacing = 8d
+            };
+
+            var titlePanel = new StackPanel {
+                Spacing = 2d
+            };
+
+            var nameText = new TextBlock {
+                FontWeight = FontWeight.Bold,
+                Foreground = new ImmutableSolidColorBrush(0xFF17202Au),
+                TextTrimming = TextTrimming.CharacterEllipsis
+            };
+            nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
+            nameText.Bind(ToolTip.TipProperty, new Binding("RelativePath"));
+            titlePanel.Children.Add(nameText);
+
+            var statusText = new TextBlock();
+            statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            statusText.Classes.Add("caption");
+            titlePanel.Children.Add(statusText);
+
+            grid.Children.Add(titlePanel);
+
+            var percentText = new TextBlock {
+                Foreground = new ImmutableSolidColorBrush(0xFF4F5C6Du),
+                FontWeight = FontWeight.Bold
+            };
+            Grid.SetColumn(percentText, 1);
+            percentText.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
+            grid.Children.Add(percentText);
+
+            var progressBar = new ProgressBar {
+                Minimum = 0d,
+                Maximum = 100d,
+                Height = 7d
+            };
+            Grid.SetRow(progressBar, 1);
+            Grid.SetColumnSpan(progressBar, 2);
+            progressBar.Bind(ProgressBar.ValueProperty, new Binding("ProgressPercent"));
+            grid.Children.Add(progressBar);
+
+            return new Border {
+                Background = new ImmutableSolidColorBrush(0xFFFFFFFFu),
+                BorderBrush = new ImmutableSolidColorBrush(0xFFE2E6EAu),
+                BorderThickness = new Thickness(1d),
+                CornerRadius = new CornerRadius(8d),
+                Padding = new Thickness(12d),
+                Margin = new Thickness(0d, 0d, 0d, 7d),
+                Child = grid
+            };
+        }
+
+        private static Control BuildReceivedFileItem() {
+            var grid = new Grid {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                RowDefinitions = new RowDefinitions("Auto,Auto"),
+                RowSpacing = 4d,
+                ColumnSpacing = 16d
+            };
+
+            var nameText = new TextBlock {
+                FontWeight = FontWeight.Bold,
+                Foreground = new ImmutableSolidColorBrush(0xFF27313Du),
+                TextTrimming = TextTrimming.CharacterEllipsis
+            };
+            nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
+            nameText.Bind(ToolTip.TipProperty, new Binding("RelativePath"));
+            grid.Children.Add(nameText);
+
+            var timeText = new TextBlock();
+            Grid.SetColumn(timeText, 1);
+            timeText.Bind(TextBlock.TextProperty, new Binding("ReceivedAtText"));
+            timeText.Classes.Add("caption");
+            grid.Children.Add(timeText);
+
+            var detailsPanel = new StackPanel {
+                Orientation = Orientation.Horizontal,
+                Spacing = 10d
+            };
+            Grid.SetRow(detailsPanel, 1);
+
+            var sizeText = new TextBlock();
+            sizeText.Bind(TextBlock.TextProperty, new Binding("SizeText"));
+            sizeText.Classes.Add("caption");
+            detailsPanel.Children.Add(sizeText);
+
+            var pathText = new TextBlock {
+                MaxWidth = 520d,
+                TextTrimming = TextTrimming.CharacterEllipsis
+            };
+            pathText.Bind(TextBlock.TextProperty, new Binding("SavedPath"));
+            pathText.Classes.Add("caption");
+            pathText.Bind(ToolTip.TipProperty, new Binding("SavedPath"));
+            detailsPanel.Children.Add(pathText);
+
+            grid.Children.Add(detailsPanel);
+
+            return new Border {
+                Background = new ImmutableSolidColorBrush(0xFFFFFFFFu),
+                BorderBrush = new ImmutableSolidColorBrush(0xFFE5E8ECu),
+                BorderThickness = new Thickness(1d),
+                CornerRadius = new CornerRadius(8d),
+                Padding = new Thickness(11d),
+                Margin = new Thickness(0d, 0d, 0d, 7d),
+                Child = grid
+            };
+        }
+    }
+}

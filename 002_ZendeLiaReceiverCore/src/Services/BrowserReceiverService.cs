@@ -743,7 +743,7 @@ public sealed class BrowserReceiverService : IAsyncDisposable
         }
     }
 
-    private static string CreateUniquePath(string directory, string suggestedName)
+    internal static string CreateUniquePath(string directory, string suggestedName)
     {
         var normalizedName = SanitizeFileName(suggestedName);
         var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(normalizedName);

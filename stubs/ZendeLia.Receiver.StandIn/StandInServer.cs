@@ -81,6 +81,8 @@ public static class StandInServer
 
         MapTrustedSenders(app, state, SignedInUser);
         MapGateway(app, state, SignedInUser);
+        P2PEndpoints.Map(app, state, SignedInUser);
+        IntakeEndpoints.Map(app, state, SignedInUser);
         return app;
     }
 

@@ -1,3 +1,6 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Headless;
 using Microsoft.AspNetCore.Builder;
@@ -29,6 +32,27 @@ public static class StandIn
     public static string Url => LazyUrl.Value;
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>
+    /// A client of the stand-in signed in as the given account, as a sender would be.
+    /// </summary>
+    public static async Task<HttpClient> SignInAsync(string username)
+    {
+        var client = new HttpClient { BaseAddress = new Uri(Url) };
+        using var response = await client.PostAsJsonAsync("/api/login", new { username, password = username + "-pass" });
+        var token = (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    public static async Task WaitForAsync(Func<bool> condition, int seconds = 30)
+    {
+        for (var waited = 0; !condition(); waited += 100)
+        {
+            Assert.True(waited < seconds * 1000, "Timed out waiting.");
+            await Task.Delay(100);
+        }
+    }
 
     public static (ReceiverServices Services, string DataDirectory, string DownloadDirectory) Compose(string? dataDirectory = null)
     {

@@ -70,6 +70,7 @@ public partial class TrustedSenderItem : ObservableObject
         // Email is shown as detail only when it differs from the username, ignoring case and
         // surrounding spaces, so the same text never appears twice.
         if (!string.IsNullOrWhiteSpace(sender.SenderEmail) &&
+            !string.IsNullOrWhiteSpace(sender.SenderUsername) &&
             !string.Equals(
                 sender.SenderEmail.Trim(),
                 sender.SenderUsername?.Trim(),

@@ -1,0 +1,144 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using ZendeLia.Receiver.Core.Models;
+using ZendeLia.Receiver.Core.Services;
+
+namespace ZendeLia.Receiver.Tests;
+
+public class IntakeTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+
+    [Fact]
+    public async Task PairedReceiver_SavesDeliveriesDecrypted()
+    {
+        var (services, _, downloads) = StandIn.Compose();
+        using var sender = await SignInAsync("alice");
+        var settings = await PairAsync(services.IntakeReceiver, sender, downloads);
+        var saved = new List<string>();
+        services.IntakeReceiver.DownloadSaved += path => { lock (saved) { saved.Add(path); } };
+
+        // One waits before the start, the next is sent while it runs and comes by signaling.
+        var first = RandomNumberGenerator.GetBytes(150_000);
+        var second = RandomNumberGenerator.GetBytes(70_000);
+        await DeliverAsync(sender, settings.IntakeReceiverId!.Value, "waiting.bin", first);
+        await services.IntakeReceiver.StartAsync(settings);
+        try
+        {
+            await WaitUntil(() => saved.Count == 1);
+            await DeliverAsync(sender, settings.IntakeReceiverId!.Value, "report.pdf", second);
+            await WaitUntil(() => saved.Count == 2);
+        }
+        finally
+        {
+            await services.IntakeReceiver.StopAsync();
+        }
+
+        Assert.Equal([Path.Combine(downloads, "waiting.bin"), Path.Combine(downloads, "report.pdf")], saved);
+        Assert.Equal(first, await File.ReadAllBytesAsync(saved[0]));
+        Assert.Equal(second, await File.ReadAllBytesAsync(saved[1]));
+        Assert.Empty(await PendingAsync(settings));
+    }
+
+    [Fact]
+    public async Task AlteredDelivery_IsRefusedAndNotSaved()
+    {
+        var data = Directory.CreateTempSubdirectory("receiver-data-").FullName;
+        var downloads = Directory.CreateTempSubdirectory("receiver-downloads-").FullName;
+        var services = App.App.Compose(new AppPaths(data), App.App.CreateApiOptions(StandIn.Url), new HttpClient(new AlterContent()));
+        using var sender = await SignInAsync("bob");
+        var settings = await PairAsync(services.IntakeReceiver, sender, downloads);
+        var diagnostic = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        services.IntakeReceiver.DiagnosticMessage += message => diagnostic.TrySetResult(message);
+        var saved = 0;
+        services.IntakeReceiver.DownloadSaved += _ => saved++;
+
+        await DeliverAsync(sender, settings.IntakeReceiverId!.Value, "altered.bin", RandomNumberGenerator.GetBytes(4096));
+        await services.IntakeReceiver.StartAsync(settings);
+        var message = await diagnostic.Task.WaitAsync(Wait);
+        await services.IntakeReceiver.StopAsync();
+
+        Assert.Contains("failed to decrypt", message);
+        Assert.Equal(0, saved);
+        Assert.Empty(Directory.GetFiles(downloads));
+        Assert.Single(await PendingAsync(settings));
+    }
+
+    [Fact]
+    public async Task Pair_WithBadToken_ThrowsServerMessage()
+    {
+        var (services, _, _) = StandIn.Compose();
+
+        var error = await Assert.ThrowsAsync<HttpRequestException>(() => services.IntakeReceiver.PairAsync("not-a-token"));
+
+        Assert.Equal("The pairing token is not valid or was already used.", error.Message);
+    }
+
+    private static async Task<HttpClient> SignInAsync(string username)
+    {
+        var client = new HttpClient { BaseAddress = new Uri(StandIn.Url) };
+        using var login = await client.PostAsJsonAsync("/api/login", new { username, password = $"{username}-pass" });
+        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    private static async Task<ReceiverAppSettings> PairAsync(IntakeReceiverService intake, HttpClient owner, string downloads)
+    {
+        using var response = await owner.PostAsync("/api/intake/pairing-tokens", null);
+        var token = (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
+        var result = await intake.PairAsync(token);
+        return new ReceiverAppSettings
+        {
+            DownloadDirectory = downloads,
+            IntakeReceiverId = result.ReceiverId,
+            IntakeReceiverDeviceToken = result.DeviceToken,
+            IntakeReceiverDisplayName = result.DisplayName,
+            IntakeReceiverKeyFingerprint = result.KeyFingerprint
+        };
+    }
+
+    private static async Task DeliverAsync(HttpClient sender, Guid receiverId, string fileName, byte[] content)
+    {
+        using var response = await sender.PostAsync($"/api/intake/receivers/{receiverId}/deliveries?fileName={fileName}", new ByteArrayContent(content));
+        response.EnsureSuccessStatusCode();
+    }
+
+    private static async Task<JsonElement[]> PendingAsync(ReceiverAppSettings settings)
+    {
+        using var device = new HttpClient { BaseAddress = new Uri(StandIn.Url) };
+        device.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", settings.IntakeReceiverDeviceToken);
+        return await device.GetFromJsonAsync<JsonElement[]>("/api/intake/receiver/deliveries") ?? [];
+    }
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow + Wait;
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the Intake receiver.");
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>
+    /// Flips one byte of every delivery's encrypted bytes on the way to the receiver.
+    /// </summary>
+    private sealed class AlterContent() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var response = await base.SendAsync(request, cancellationToken);
+            if (response.IsSuccessStatusCode && request.RequestUri!.AbsolutePath.EndsWith("/content"))
+            {
+                var bytes = await response.Content.ReadAsByteArrayAsync(cancellationToken);
+                bytes[0] ^= 0x01;
+                response.Content = new ByteArrayContent(bytes);
+            }
+
+            return response;
+        }
+    }
+}

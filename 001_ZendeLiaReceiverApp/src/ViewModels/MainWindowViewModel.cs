@@ -12,6 +12,9 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Avalonia.Data.Converters;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -163,6 +166,12 @@ public partial class MainWindowViewModel : ViewModelBase
     private static readonly HttpClient UpdateClient = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     private sealed record DesktopRelease(string LatestVersion);
+
+    /// <summary>
+    /// Chat bubble background: light blue for the user's own messages, light grey for the sender's.
+    /// </summary>
+    public static readonly IValueConverter BoolToBg = new FuncValueConverter<bool, IBrush>(isMine =>
+        isMine ? new ImmutableSolidColorBrush(0xFFE3EEFCu) : new ImmutableSolidColorBrush(0xFFF1F3F6u));
 
     public string AppVersion => "Version " + GetDisplayVersion();
 

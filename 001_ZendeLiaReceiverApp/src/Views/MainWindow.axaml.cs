@@ -1,6 +1,7 @@
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -16,6 +17,9 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // The two file lists use the item views built in MainWindow.axaml.g.cs.
+        ActiveTransfersList.ItemTemplate = new FuncDataTemplate<ActiveTransferItem>((_, _) => BuildActiveTransferItem());
+        ReceivedFilesList.ItemTemplate = new FuncDataTemplate<ReceivedFileItem>((_, _) => BuildReceivedFileItem());
     }
 
     protected override async void OnOpened(System.EventArgs e)

@@ -25,7 +25,7 @@ namespace ZendeLia.Receiver.App.Views {
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
-            nameText.Bind(ToolTip.TipProperty, new Binding("RelativePath"));
+            nameText.Bind(ToolTip.TipProperty, new Binding("FullPath"));
             titlePanel.Children.Add(nameText);
 
             var statusText = new TextBlock();
@@ -78,7 +78,7 @@ namespace ZendeLia.Receiver.App.Views {
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
-            nameText.Bind(ToolTip.TipProperty, new Binding("RelativePath"));
+            nameText.Bind(ToolTip.TipProperty, new Binding("FullPath"));
             grid.Children.Add(nameText);
 
             var timeText = new TextBlock();
@@ -102,9 +102,9 @@ namespace ZendeLia.Receiver.App.Views {
                 MaxWidth = 520d,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            pathText.Bind(TextBlock.TextProperty, new Binding("SavedPath"));
+            pathText.Bind(TextBlock.TextProperty, new Binding("FullPath"));
             pathText.Classes.Add("caption");
-            pathText.Bind(ToolTip.TipProperty, new Binding("SavedPath"));
+            pathText.Bind(ToolTip.TipProperty, new Binding("FullPath"));
             detailsPanel.Children.Add(pathText);
 
             grid.Children.Add(detailsPanel);

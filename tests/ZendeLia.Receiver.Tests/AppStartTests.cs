@@ -16,6 +16,6 @@ public class AppStartTests
 
         Assert.True(viewModel.IsLoginVisible);
         Assert.Equal("Sign in required", viewModel.StatusTitle);
-        Assert.True(window.FindControl<TextBox>("UsernameTextBox")!.IsVisible);
+        Assert.True(window.FindControl<TextBox>("UsernameTextBox")!.IsEffectivelyVisible);
     }
 }

@@ -1,0 +1,117 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using ZendeLia.Receiver.App.Views;
+
+namespace ZendeLia.Receiver.Tests;
+
+/// <summary>
+/// Jobs 11 (settings), 12 (received files and tabs) and 13 (updates) of the plan, through the view
+/// model composed as the app composes it, against the stand-in.
+/// </summary>
+public class MainWindowViewModelTests
+{
+    [AvaloniaFact]
+    public async Task Settings_Saved_AreLoadedBackByTheNextStart()
+    {
+        var (services, dataDirectory, downloadDirectory) = StandIn.Compose();
+        var viewModel = services.CreateViewModel();
+        await viewModel.InitializeAsync();
+
+        // The folder picker hands its choice to SetDownloadDirectory.
+        viewModel.SetDownloadDirectory(downloadDirectory);
+        viewModel.StartReceiverAfterLogin = false;
+        // Set only where the system has no startup registration, which saving would otherwise change.
+        var launchAtStartup = !viewModel.IsWindowsStartupSupported;
+        viewModel.LaunchAtStartup = launchAtStartup;
+        viewModel.DownloadGatewayUploads = false;
+        viewModel.AcceptOnlyTrustedSenders = false;
+        viewModel.KeepWindowHidden = false;
+        await viewModel.SaveSettingsCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("Settings saved.", viewModel.StatusDetail);
+
+        var reloaded = StandIn.Compose(dataDirectory).Services.CreateViewModel();
+        await reloaded.InitializeAsync();
+
+        Assert.Equal(downloadDirectory, reloaded.DownloadDirectory);
+        Assert.False(reloaded.StartReceiverAfterLogin);
+        Assert.False(reloaded.DownloadGatewayUploads);
+        Assert.False(reloaded.AcceptOnlyTrustedSenders);
+        Assert.False(reloaded.KeepWindowHidden);
+        Assert.Equal(launchAtStartup, reloaded.LaunchAtStartup);
+    }
+
+    [AvaloniaFact]
+    public async Task Tabs_ShowOnePanelAtATime()
+    {
+        var viewModel = StandIn.Compose().Services.CreateViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        await viewModel.InitializeAsync();
+        var receiver = window.FindControl<Control>("ReceiverPanel")!;
+        var chat = window.FindControl<Control>("ChatPanel")!;
+        var settings = window.FindControl<Control>("SettingsPanel")!;
+
+        Assert.True(receiver.IsVisible);
+        Assert.False(chat.IsVisible || settings.IsVisible);
+
+        viewModel.OpenChatCommand.Execute(null);
+        Assert.True(viewModel.IsChatViewVisible);
+        Assert.False(viewModel.IsReceiverViewVisible || viewModel.IsSettingsViewVisible);
+        Assert.True(chat.IsVisible);
+        Assert.False(receiver.IsVisible || settings.IsVisible);
+
+        viewModel.OpenSettingsCommand.Execute(null);
+        Assert.True(viewModel.IsSettingsViewVisible);
+        Assert.False(viewModel.IsReceiverViewVisible || viewModel.IsChatViewVisible);
+        Assert.True(settings.IsVisible);
+        Assert.False(receiver.IsVisible || chat.IsVisible);
+
+        viewModel.OpenReceiverCommand.Execute(null);
+        Assert.True(viewModel.IsReceiverViewVisible);
+        Assert.True(receiver.IsVisible);
+        Assert.False(chat.IsVisible || settings.IsVisible);
+        window.Close();
+    }
+
+    /// <summary>
+    /// A received file reaches the list only through the receiver agent's DownloadSaved, and the
+    /// agent starts only with an active licence, which the stand-in never gives. So this checks
+    /// what a signed-in user can reach: an empty list that Clear leaves empty and disabled.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ReceivedFiles_WithTheReceiverNotStarted_ClearStaysDisabled()
+    {
+        var viewModel = StandIn.Compose().Services.CreateViewModel();
+        await viewModel.InitializeAsync();
+        viewModel.Username = "alice";
+        viewModel.Password = "alice-pass";
+        await viewModel.LoginCommand.ExecuteAsync(null);
+        await viewModel.StartReceiverCommand.ExecuteAsync(null);
+
+        Assert.Equal("License required", viewModel.StatusTitle);
+        Assert.False(viewModel.IsReceiverOnline);
+        Assert.Empty(viewModel.ReceivedFiles);
+        Assert.Equal("0 files", viewModel.ReceivedFileCountText);
+        Assert.False(viewModel.ClearReceivedFilesCommand.CanExecute(null));
+    }
+
+    [AvaloniaFact]
+    public async Task UpdateCheck_OnLinux_PointsToTheReleasesPage()
+    {
+        if (!OperatingSystem.IsLinux())
+        {
+            return;
+        }
+
+        var viewModel = StandIn.Compose().Services.CreateViewModel();
+        await viewModel.CheckForUpdatesCommand.ExecuteAsync(null);
+
+        Assert.Equal("Find Linux releases on product-site.example/p2p.", viewModel.UpdateStatus);
+        Assert.False(viewModel.UpdateAvailable);
+
+        // With no update found, Download does nothing.
+        viewModel.DownloadUpdateCommand.Execute(null);
+        Assert.Equal("Find Linux releases on product-site.example/p2p.", viewModel.UpdateStatus);
+    }
+}

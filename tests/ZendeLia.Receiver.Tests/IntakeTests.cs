@@ -15,7 +15,7 @@ public class IntakeTests
     public async Task PairedReceiver_SavesDeliveriesDecrypted()
     {
         var (services, _, downloads) = StandIn.Compose();
-        using var sender = await SignInAsync("alice");
+        using var sender = await StandIn.SignInAsync("alice");
         var settings = await PairAsync(services.IntakeReceiver, sender, downloads);
         var saved = new List<string>();
         services.IntakeReceiver.DownloadSaved += path => { lock (saved) { saved.Add(path); } };
@@ -27,9 +27,9 @@ public class IntakeTests
         await services.IntakeReceiver.StartAsync(settings);
         try
         {
-            await WaitUntil(() => saved.Count == 1);
+            await StandIn.WaitForAsync(() => saved.Count == 1);
             await DeliverAsync(sender, settings.IntakeReceiverId!.Value, "report.pdf", second);
-            await WaitUntil(() => saved.Count == 2);
+            await StandIn.WaitForAsync(() => saved.Count == 2);
         }
         finally
         {
@@ -48,7 +48,7 @@ public class IntakeTests
         var data = Directory.CreateTempSubdirectory("receiver-data-").FullName;
         var downloads = Directory.CreateTempSubdirectory("receiver-downloads-").FullName;
         var services = App.App.Compose(new AppPaths(data), App.App.CreateApiOptions(StandIn.Url), new HttpClient(new AlterContent()));
-        using var sender = await SignInAsync("bob");
+        using var sender = await StandIn.SignInAsync("bob");
         var settings = await PairAsync(services.IntakeReceiver, sender, downloads);
         var diagnostic = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         services.IntakeReceiver.DiagnosticMessage += message => diagnostic.TrySetResult(message);
@@ -76,16 +76,7 @@ public class IntakeTests
         Assert.Equal("The pairing token is not valid or was already used.", error.Message);
     }
 
-    private static async Task<HttpClient> SignInAsync(string username)
-    {
-        var client = new HttpClient { BaseAddress = new Uri(StandIn.Url) };
-        using var login = await client.PostAsJsonAsync("/api/login", new { username, password = $"{username}-pass" });
-        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return client;
-    }
-
-    private static async Task<ReceiverAppSettings> PairAsync(IntakeReceiverService intake, HttpClient owner, string downloads)
+    internal static async Task<ReceiverAppSettings> PairAsync(IntakeReceiverService intake, HttpClient owner, string downloads)
     {
         using var response = await owner.PostAsync("/api/intake/pairing-tokens", null);
         var token = (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
@@ -100,7 +91,7 @@ public class IntakeTests
         };
     }
 
-    private static async Task DeliverAsync(HttpClient sender, Guid receiverId, string fileName, byte[] content)
+    internal static async Task DeliverAsync(HttpClient sender, Guid receiverId, string fileName, byte[] content)
     {
         using var response = await sender.PostAsync($"/api/intake/receivers/{receiverId}/deliveries?fileName={fileName}", new ByteArrayContent(content));
         response.EnsureSuccessStatusCode();
@@ -111,16 +102,6 @@ public class IntakeTests
         using var device = new HttpClient { BaseAddress = new Uri(StandIn.Url) };
         device.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", settings.IntakeReceiverDeviceToken);
         return await device.GetFromJsonAsync<JsonElement[]>("/api/intake/receiver/deliveries") ?? [];
-    }
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow + Wait;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the Intake receiver.");
-            await Task.Delay(50);
-        }
     }
 
     /// <summary>

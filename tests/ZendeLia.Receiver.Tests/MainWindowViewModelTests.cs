@@ -74,25 +74,24 @@ public class MainWindowViewModelTests
         window.Close();
     }
 
-    /// <summary>
-    /// A received file reaches the list only through the receiver agent's DownloadSaved, and the
-    /// agent starts only with an active licence, which the stand-in never gives. So this checks
-    /// what a signed-in user can reach: an empty list that Clear leaves empty and disabled.
-    /// </summary>
     [AvaloniaFact]
-    public async Task ReceivedFiles_WithTheReceiverNotStarted_ClearStaysDisabled()
+    public async Task ReceivedFiles_AreListedAndCounted_AndClearEmptiesThem()
     {
-        var viewModel = StandIn.Compose().Services.CreateViewModel();
-        await viewModel.InitializeAsync();
-        viewModel.Username = "alice";
-        viewModel.Password = "alice-pass";
-        await viewModel.LoginCommand.ExecuteAsync(null);
-        await viewModel.StartReceiverCommand.ExecuteAsync(null);
+        var (services, _, downloads) = StandIn.Compose();
+        var viewModel = services.CreateViewModel();
+        using var sender = await StandIn.SignInAsync("carol");
+        var settings = await IntakeTests.PairAsync(services.IntakeReceiver, sender, downloads);
+        await IntakeTests.DeliverAsync(sender, settings.IntakeReceiverId!.Value, "notes.txt", [1, 2, 3]);
 
-        Assert.Equal("License required", viewModel.StatusTitle);
-        Assert.False(viewModel.IsReceiverOnline);
+        // The licence keeps Start receiver from running here, so the agent's Intake part is started behind it.
+        await services.IntakeReceiver.StartAsync(settings);
+        await StandIn.WaitForAsync(() => viewModel.ReceivedFiles.Count == 1);
+        await services.IntakeReceiver.StopAsync();
+
+        Assert.Equal(Path.Combine(downloads, "notes.txt"), viewModel.ReceivedFiles[0].FullPath);
+        Assert.Equal(("1 file", "3 B"), (viewModel.ReceivedFileCountText, viewModel.ReceivedFiles[0].SizeText));
+        viewModel.ClearReceivedFilesCommand.Execute(null);
         Assert.Empty(viewModel.ReceivedFiles);
-        Assert.Equal("0 files", viewModel.ReceivedFileCountText);
         Assert.False(viewModel.ClearReceivedFilesCommand.CanExecute(null));
     }
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using ZendeLia.Receiver.Core.Models;
@@ -36,16 +35,16 @@ public class ReceiverBridgeTests
             Assert.Equal("Ready", agent.Status.StateText);
             Assert.Equal("127.0.0.1", agent.Status.PublicIp);
 
-            var bob = await LoginAsync("bob", "bob-pass");
+            using var bob = await StandIn.SignInAsync("bob");
             var report = new byte[300_000];
             Random.Shared.NextBytes(report);
             var plan = "# Plan\nstep one\n"u8.ToArray();
             await QueueFileAsync(bob, "report.bin", null, report);
             await QueueFileAsync(bob, "plan.md", "project/notes/plan.md", plan);
             await QueueFileAsync(bob, "empty.txt", null, []);
-            await SendAsync(bob, HttpMethod.Post, "/api/p2p/messages?recipient=alice", new { content = "Hello Alice" });
+            (await bob.PostAsJsonAsync("/api/p2p/messages?recipient=alice", new { content = "Hello Alice" })).EnsureSuccessStatusCode();
 
-            await WaitUntilAsync(() => saved.Count == 3 && !chat.IsEmpty);
+            await StandIn.WaitForAsync(() => saved.Count == 3 && !chat.IsEmpty);
 
             var reportPath = Path.Combine(downloads, "report.bin");
             var planPath = Path.Combine(downloads, "project", "notes", "plan.md");
@@ -64,7 +63,7 @@ public class ReceiverBridgeTests
             Assert.Equal(("bob", "bob", "Hello Alice"), (message.PeerId, message.SenderName, message.Content));
 
             await agent.SendChatMessageAsync("Thanks, Bob");
-            var replies = await SendAsync(bob, HttpMethod.Get, "/api/p2p/replies");
+            var replies = await bob.GetFromJsonAsync<JsonElement>("/api/p2p/replies");
             Assert.Contains(replies.EnumerateArray(), reply =>
                 reply.GetProperty("from").GetString() == "alice" && reply.GetProperty("content").GetString() == "Thanks, Bob");
         }
@@ -148,39 +147,11 @@ public class ReceiverBridgeTests
         Assert.DoesNotContain(progress, p => p.FullPath == partial && p.IsCompleted);
     }
 
-    private static async Task<string> LoginAsync(string username, string password)
-    {
-        using var response = await Http.PostAsJsonAsync($"{StandIn.Url}/api/login", new { username, password });
-        response.EnsureSuccessStatusCode();
-        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
-    }
-
-    private static async Task QueueFileAsync(string token, string fileName, string? relativePath, byte[] content)
+    private static async Task QueueFileAsync(HttpClient sender, string fileName, string? relativePath, byte[] content)
     {
         var query = $"recipient=alice&fileName={Uri.EscapeDataString(fileName)}" +
                     (relativePath is null ? "" : $"&relativePath={Uri.EscapeDataString(relativePath)}");
-        using var request = new HttpRequestMessage(HttpMethod.Post, $"{StandIn.Url}/api/p2p/files?{query}") { Content = new ByteArrayContent(content) };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var response = await Http.SendAsync(request);
+        using var response = await sender.PostAsync($"/api/p2p/files?{query}", new ByteArrayContent(content));
         response.EnsureSuccessStatusCode();
-    }
-
-    private static async Task<JsonElement> SendAsync(string token, HttpMethod method, string path, object? body = null)
-    {
-        using var request = new HttpRequestMessage(method, StandIn.Url + path) { Content = body is null ? null : JsonContent.Create(body) };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var response = await Http.SendAsync(request);
-        response.EnsureSuccessStatusCode();
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out after 30 s.");
-            await Task.Delay(100);
-        }
     }
 }

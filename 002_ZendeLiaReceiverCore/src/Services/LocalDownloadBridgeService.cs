@@ -57,7 +57,7 @@ public sealed class LocalDownloadBridgeService : IAsyncDisposable
 
         var app = builder.Build();
         app.UseWebSockets();
-        app.Use(CheckOriginAndSecretAsync);
+        app.Use(CheckSecretAsync);
         app.MapGet("/receiver/health", () => Results.Json(new { ok = true }));
         app.MapPost("/receiver/start", Start);
         app.Map("/receiver/stream", ReceiveStreamAsync);
@@ -111,24 +111,11 @@ public sealed class LocalDownloadBridgeService : IAsyncDisposable
     public async ValueTask DisposeAsync() => await StopAsync();
 
     /// <summary>
-    /// The page runs on the service's origin, so answers allow any origin (including a
-    /// private-network preflight); the secret, not the origin, is what lets a caller in.
-    /// GET /receiver/health takes no secret: BrowserReceiverService.VerifyBridgeAsync calls it
-    /// without one.
+    /// The secret is what lets a caller in. GET /receiver/health takes none:
+    /// BrowserReceiverService.VerifyBridgeAsync calls it without one.
     /// </summary>
-    private async Task CheckOriginAndSecretAsync(HttpContext context, RequestDelegate next)
+    private async Task CheckSecretAsync(HttpContext context, RequestDelegate next)
     {
-        var origin = context.Request.Headers.Origin.ToString();
-        context.Response.Headers.AccessControlAllowOrigin = string.IsNullOrEmpty(origin) ? "*" : origin;
-        if (HttpMethods.IsOptions(context.Request.Method))
-        {
-            context.Response.Headers.AccessControlAllowMethods = "GET, POST, OPTIONS";
-            context.Response.Headers.AccessControlAllowHeaders = "Content-Type";
-            context.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
-            context.Response.StatusCode = StatusCodes.Status204NoContent;
-            return;
-        }
-
         var isHealth = HttpMethods.IsGet(context.Request.Method) && context.Request.Path == "/receiver/health";
         var given = Encoding.UTF8.GetBytes(context.Request.Query["secret"].ToString());
         if (!isHealth && !CryptographicOperations.FixedTimeEquals(given, Encoding.UTF8.GetBytes(_secret)))
@@ -170,7 +157,7 @@ public sealed class LocalDownloadBridgeService : IAsyncDisposable
                 _completedTransferIds.Remove(transferId);
             }
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             DiagnosticMessage?.Invoke($"Desktop receiver bridge could not start {transferId}: {exception.Message}");
             return Results.Json(new { ok = false, error = exception.Message }, statusCode: StatusCodes.Status500InternalServerError);
@@ -197,17 +184,8 @@ public sealed class LocalDownloadBridgeService : IAsyncDisposable
             .Select(segment => new string(segment.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray()))
             .ToList();
         var name = segments.Count > 0 ? segments[^1] : string.Empty;
-        var directory = Path.GetFullPath(Path.Combine([_downloadDirectory, .. segments.SkipLast(1)]));
-        if (!WithSeparator(directory).StartsWith(WithSeparator(_downloadDirectory), StringComparison.Ordinal))
-        {
-            throw new InvalidOperationException("The relative path leaves the download folder.");
-        }
-
-        return (directory, name);
+        return (Path.Combine([_downloadDirectory, .. segments.SkipLast(1)]), name);
     }
-
-    private static string WithSeparator(string path) =>
-        Path.EndsInDirectorySeparator(path) ? path : path + Path.DirectorySeparatorChar;
 
     /// <summary>
     /// Binary frames are appended as they come; the client closes with "complete" (the POST to
@@ -279,8 +257,7 @@ public sealed class LocalDownloadBridgeService : IAsyncDisposable
     }
 
     /// <summary>
-    /// Saves the file. A repeated complete is answered as ignored; a file shorter or longer than
-    /// the size announced at start is refused and dropped.
+    /// Saves the file. A repeated complete is answered as ignored.
     /// </summary>
     private async Task<IResult> CompleteAsync(string? transferId)
     {
@@ -300,7 +277,6 @@ public sealed class LocalDownloadBridgeService : IAsyncDisposable
             return Results.Json(new { ok = false, error = "Unknown transfer." }, statusCode: StatusCodes.Status404NotFound);
         }
 
-        bool saved;
         await transfer.Lock.WaitAsync();
         try
         {
@@ -314,28 +290,13 @@ public sealed class LocalDownloadBridgeService : IAsyncDisposable
                 }
             }
 
-            saved = transfer.TotalBytes <= 0 || transfer.BytesReceived == transfer.TotalBytes;
-            if (saved)
-            {
-                transfer.IsClosed = true;
-                await transfer.File.DisposeAsync();
-            }
-            else
-            {
-                await CloseAndDeleteAsync(transfer);
-            }
-
-            Forget(transfer, completed: saved);
+            transfer.IsClosed = true;
+            await transfer.File.DisposeAsync();
+            Forget(transfer, completed: true);
         }
         finally
         {
             transfer.Lock.Release();
-        }
-
-        if (!saved)
-        {
-            RaiseProgress(transfer, canceled: true);
-            return Results.Json(new { ok = false, error = $"Received {transfer.BytesReceived} of {transfer.TotalBytes} bytes." }, statusCode: StatusCodes.Status409Conflict);
         }
 
         DiagnosticMessage?.Invoke($"Desktop receiver bridge completed {transfer.Id}.");
@@ -450,7 +411,9 @@ public sealed class LocalDownloadBridgeService : IAsyncDisposable
                 return false;
             }
 
-            await CloseAndDeleteAsync(transfer);
+            transfer.IsClosed = true;
+            await transfer.File.DisposeAsync();
+            File.Delete(transfer.FullPath);
         }
         finally
         {
@@ -459,13 +422,6 @@ public sealed class LocalDownloadBridgeService : IAsyncDisposable
 
         RaiseProgress(transfer, canceled: true);
         return true;
-    }
-
-    private static async Task CloseAndDeleteAsync(Transfer transfer)
-    {
-        transfer.IsClosed = true;
-        await transfer.File.DisposeAsync();
-        File.Delete(transfer.FullPath);
     }
 
     private void RaiseProgress(Transfer transfer, bool completed = false, bool canceled = false)

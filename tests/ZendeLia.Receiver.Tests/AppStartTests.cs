@@ -11,8 +11,9 @@ public class AppStartTests
     {
         var viewModel = StandIn.Compose().Services.CreateViewModel();
         var window = new MainWindow { DataContext = viewModel };
+        // Opening the window runs the start, as in the app.
         window.Show();
-        await viewModel.InitializeAsync();
+        await StandIn.WaitForAsync(() => !viewModel.IsCheckingAuthentication);
 
         Assert.True(viewModel.IsLoginVisible);
         Assert.Equal("Sign in required", viewModel.StatusTitle);

@@ -47,7 +47,7 @@ public class MainWindowViewModelTests
         var viewModel = StandIn.Compose().Services.CreateViewModel();
         var window = new MainWindow { DataContext = viewModel };
         window.Show();
-        await viewModel.InitializeAsync();
+        await StandIn.WaitForAsync(() => !viewModel.IsCheckingAuthentication);
         var receiver = window.FindControl<Control>("ReceiverPanel")!;
         var chat = window.FindControl<Control>("ChatPanel")!;
         var settings = window.FindControl<Control>("SettingsPanel")!;

@@ -1,7 +1,9 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
+using Microsoft.Playwright;
 using ZendeLia.Receiver.Core.Models;
 using ZendeLia.Receiver.Core.Services;
 
@@ -66,6 +68,13 @@ public class ReceiverBridgeTests
             var replies = await bob.GetFromJsonAsync<JsonElement>("/api/p2p/replies");
             Assert.Contains(replies.EnumerateArray(), reply =>
                 reply.GetProperty("from").GetString() == "alice" && reply.GetProperty("content").GetString() == "Thanks, Bob");
+
+            // A document of another origin in the receiver's browser gets neither the token nor the bridge secret.
+            var browser = typeof(ReceiverAgent).GetField("_browserReceiverService", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(agent);
+            var context = (IBrowserContext)typeof(BrowserReceiverService).GetField("_context", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(browser)!;
+            var otherOrigin = await context.NewPageAsync();
+            await otherOrigin.GotoAsync(new UriBuilder(StandIn.Url) { Host = "localhost", Path = "/api/ip" }.Uri.ToString());
+            Assert.Null(await otherOrigin.EvaluateAsync<string?>("localStorage.getItem('authToken') ?? localStorage.getItem('desktopReceiverBridgeSecret')"));
         }
         finally
         {

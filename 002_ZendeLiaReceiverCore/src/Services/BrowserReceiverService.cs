@@ -846,10 +846,22 @@ public sealed class BrowserReceiverService : IAsyncDisposable
             AcceptDownloads = true
         });
 
+        var trustedReceiverOrigins = new[] { _options.P2PFrontendUrl }
+            .Concat(DevelopmentFrontendUrls)
+            .Select(GetOrigin)
+            .Where(origin => !string.IsNullOrWhiteSpace(origin))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
         var serializedToken = JsonSerializer.Serialize(session.Token);
         var serializedDeviceName = JsonSerializer.Serialize(
             BuildDesktopReceiverDeviceName(Environment.MachineName));
+        // The script runs in every frame and document of the context; only the receiver's own
+        // origins get the session token and the bridge secret.
         await context.AddInitScriptAsync($@"(() => {{
+    if (!{JsonSerializer.Serialize(trustedReceiverOrigins)}.includes(location.origin)) {{
+        return;
+    }}
+
     try {{
         localStorage.setItem(""authToken"", {serializedToken});
         localStorage.setItem({JsonSerializer.Serialize(DeviceNameStorageKey)}, {serializedDeviceName});
@@ -859,12 +871,6 @@ public sealed class BrowserReceiverService : IAsyncDisposable
         localStorage.setItem(""desktopReceiverBridgeSecret"", {JsonSerializer.Serialize(bridge.Secret)});
     }} catch {{}}
 }})();");
-
-        var trustedReceiverOrigins = new[] { _options.P2PFrontendUrl }
-            .Concat(DevelopmentFrontendUrls)
-            .Select(GetOrigin)
-            .Where(origin => !string.IsNullOrWhiteSpace(origin))
-            .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         await context.ExposeBindingAsync(
             "jaldeVioCompleteEmptyNativeFile",

@@ -76,6 +76,24 @@ public class IntakeTests
         Assert.Equal("The pairing token is not valid or was already used.", error.Message);
     }
 
+    [Fact]
+    public async Task Pair_KeepsAStoredKeyThatCannotBeRead()
+    {
+        var (services, data, downloads) = StandIn.Compose();
+        using var owner = await StandIn.SignInAsync("alice");
+        await PairAsync(services.IntakeReceiver, owner, downloads);
+        var paths = new AppPaths(data);
+        var stored = await File.ReadAllBytesAsync(paths.IntakeKeyFilePath);
+        // Without its protection keys the stored pair can't be unprotected.
+        Directory.Delete(paths.KeysDirectory, recursive: true);
+        var restarted = StandIn.Compose(data).Services;
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => PairAsync(restarted.IntakeReceiver, owner, downloads));
+
+        Assert.StartsWith("The stored Intake key could not be read.", error.Message);
+        Assert.Equal(stored, await File.ReadAllBytesAsync(paths.IntakeKeyFilePath));
+    }
+
     internal static async Task<ReceiverAppSettings> PairAsync(IntakeReceiverService intake, HttpClient owner, string downloads)
     {
         using var response = await owner.PostAsync("/api/intake/pairing-tokens", null);

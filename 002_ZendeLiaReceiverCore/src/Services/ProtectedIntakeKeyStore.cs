@@ -24,8 +24,9 @@ public sealed class ProtectedIntakeKeyStore
     }
 
     /// <summary>
-    /// Loads the stored pair or creates and saves a new one; an unreadable file is treated as
-    /// absent and silently replaced by a fresh pair.
+    /// Loads the stored pair or, when there is none, creates and saves a new one. A stored file
+    /// that can't be read is kept and the call fails: a fresh pair would overwrite the key that
+    /// earlier deliveries were encrypted for.
     /// </summary>
     public async Task<IntakeReceiverKeyPair> EnsureAsync(CancellationToken cancellationToken = default)
     {
@@ -33,6 +34,11 @@ public sealed class ProtectedIntakeKeyStore
         if (existing is not null)
         {
             return existing;
+        }
+
+        if (File.Exists(_paths.IntakeKeyFilePath))
+        {
+            throw new InvalidOperationException("The stored Intake key could not be read. It is kept, so deliveries sent to it can still be decrypted.");
         }
 
         var created = IntakeReceiverCrypto.CreateKeyPair();

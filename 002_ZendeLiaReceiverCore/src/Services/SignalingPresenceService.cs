@@ -35,13 +35,16 @@ public sealed class SignalingPresenceService : IAsyncDisposable
     {
         try
         {
-            _receiveLoopCts?.Cancel();
+            // The close handshake runs before the loop token is cancelled: cancelling the pending
+            // receive would abort the socket.
             if (_socket is { State: WebSocketState.Open })
             {
-                // CancellationToken.None lets the close handshake run even though the loop token
-                // was just cancelled.
                 await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Receiver stopped", CancellationToken.None);
             }
+
+            _receiveLoopCts?.Cancel();
+            // The loop has ended before the socket field is cleared or replaced.
+            await (_receiveLoopTask ?? Task.CompletedTask);
         }
         catch
         {
@@ -52,6 +55,7 @@ public sealed class SignalingPresenceService : IAsyncDisposable
             _socket = null;
             _receiveLoopCts?.Dispose();
             _receiveLoopCts = null;
+            _receiveLoopTask = null;
         }
     }
 
@@ -67,7 +71,7 @@ public sealed class SignalingPresenceService : IAsyncDisposable
         var buffer = new byte[8192];
         while (!cancellationToken.IsCancellationRequested && _socket.State == WebSocketState.Open)
         {
-            var builder = new StringBuilder();
+            using var message = new MemoryStream();
             WebSocketReceiveResult result;
             do
             {
@@ -79,15 +83,15 @@ public sealed class SignalingPresenceService : IAsyncDisposable
                     return;
                 }
 
-                // Decoding each chunk separately can split a multi-byte UTF-8 character that
-                // straddles a chunk boundary.
-                builder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                // The bytes are decoded once the message is whole, so a multi-byte UTF-8 character
+                // that straddles a chunk boundary stays intact.
+                message.Write(buffer, 0, result.Count);
             }
             while (!result.EndOfMessage);
 
-            if (builder.Length > 0)
+            if (message.Length > 0)
             {
-                MessageReceived?.Invoke(builder.ToString());
+                MessageReceived?.Invoke(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
             }
         }
     }

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using ZendeLia.Receiver.App.Views;
+using ZendeLia.Receiver.Core.Services;
 
 namespace ZendeLia.Receiver.Tests;
 
@@ -39,6 +40,21 @@ public class MainWindowViewModelTests
         Assert.False(reloaded.AcceptOnlyTrustedSenders);
         Assert.False(reloaded.KeepWindowHidden);
         Assert.Equal(launchAtStartup, reloaded.LaunchAtStartup);
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_ThatCannotBeWritten_ShowTheError()
+    {
+        var (services, dataDirectory, _) = StandIn.Compose();
+        var viewModel = services.CreateViewModel();
+        await viewModel.InitializeAsync();
+        // A folder where the settings file goes makes the write fail.
+        Directory.CreateDirectory(new AppPaths(dataDirectory).SettingsFilePath);
+
+        await viewModel.SaveSettingsCommand.ExecuteAsync(null);
+
+        Assert.Equal("Settings were not saved.", viewModel.StatusDetail);
+        Assert.NotEmpty(viewModel.LastError);
     }
 
     [AvaloniaFact]

@@ -599,6 +599,11 @@ public partial class MainWindowViewModel : ViewModelBase
             await SaveSettingsCoreAsync();
             StatusDetail = "Settings saved. This device will keep using your chosen download location.";
         }
+        catch (Exception ex)
+        {
+            LastError = ex.Message;
+            StatusDetail = "Settings were not saved.";
+        }
         finally
         {
             IsBusy = false;

@@ -115,8 +115,10 @@ public sealed class IntakeReceiverService : IAsyncDisposable
             return;
         }
 
-        _watchCts.Cancel();
+        // The signaling socket closes before the watch token is cancelled: that token is linked
+        // into the pending receive, and cancelling it would abort the socket.
         await _presenceService.DisconnectAsync();
+        _watchCts.Cancel();
         try
         {
             await (_watchTask ?? Task.CompletedTask);

@@ -17,7 +17,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        // The two file lists use the item views built in MainWindow.axaml.g.cs.
+        // The two file lists use the item views built in MainWindow.ItemTemplates.cs.
         ActiveTransfersList.ItemTemplate = new FuncDataTemplate<ActiveTransferItem>((_, _) => BuildActiveTransferItem());
         ReceivedFilesList.ItemTemplate = new FuncDataTemplate<ReceivedFileItem>((_, _) => BuildReceivedFileItem());
     }

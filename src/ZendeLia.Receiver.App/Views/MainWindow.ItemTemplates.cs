@@ -12,11 +12,11 @@ namespace ZendeLia.Receiver.App.Views {
             var grid = new Grid {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                 RowDefinitions = new RowDefinitions("Auto,Auto"),
-                RowSpacing = 8d
+                RowSpacing = 8
             };
 
             var titlePanel = new StackPanel {
-                Spacing = 2d
+                Spacing = 2
             };
 
             var nameText = new TextBlock {
@@ -44,9 +44,9 @@ namespace ZendeLia.Receiver.App.Views {
             grid.Children.Add(percentText);
 
             var progressBar = new ProgressBar {
-                Minimum = 0d,
-                Maximum = 100d,
-                Height = 7d
+                Minimum = 0,
+                Maximum = 100,
+                Height = 7
             };
             Grid.SetRow(progressBar, 1);
             Grid.SetColumnSpan(progressBar, 2);
@@ -56,10 +56,10 @@ namespace ZendeLia.Receiver.App.Views {
             return new Border {
                 Background = new ImmutableSolidColorBrush(0xFFFFFFFFu),
                 BorderBrush = new ImmutableSolidColorBrush(0xFFE2E6EAu),
-                BorderThickness = new Thickness(1d),
-                CornerRadius = new CornerRadius(8d),
-                Padding = new Thickness(12d),
-                Margin = new Thickness(0d, 0d, 0d, 7d),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(12),
+                Margin = new Thickness(0, 0, 0, 7),
                 Child = grid
             };
         }
@@ -68,8 +68,8 @@ namespace ZendeLia.Receiver.App.Views {
             var grid = new Grid {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                 RowDefinitions = new RowDefinitions("Auto,Auto"),
-                RowSpacing = 4d,
-                ColumnSpacing = 16d
+                RowSpacing = 4,
+                ColumnSpacing = 16
             };
 
             var nameText = new TextBlock {
@@ -89,7 +89,7 @@ namespace ZendeLia.Receiver.App.Views {
 
             var detailsPanel = new StackPanel {
                 Orientation = Orientation.Horizontal,
-                Spacing = 10d
+                Spacing = 10
             };
             Grid.SetRow(detailsPanel, 1);
 
@@ -99,7 +99,7 @@ namespace ZendeLia.Receiver.App.Views {
             detailsPanel.Children.Add(sizeText);
 
             var pathText = new TextBlock {
-                MaxWidth = 520d,
+                MaxWidth = 520,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             pathText.Bind(TextBlock.TextProperty, new Binding("FullPath"));
@@ -112,10 +112,10 @@ namespace ZendeLia.Receiver.App.Views {
             return new Border {
                 Background = new ImmutableSolidColorBrush(0xFFFFFFFFu),
                 BorderBrush = new ImmutableSolidColorBrush(0xFFE5E8ECu),
-                BorderThickness = new Thickness(1d),
-                CornerRadius = new CornerRadius(8d),
-                Padding = new Thickness(11d),
-                Margin = new Thickness(0d, 0d, 0d, 7d),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(11),
+                Margin = new Thickness(0, 0, 0, 7),
                 Child = grid
             };
         }

@@ -1,7 +1,6 @@
 using Avalonia.Headless.XUnit;
 using ZendeLia.Receiver.App.ViewModels;
 using ZendeLia.Receiver.Core.Models;
-using ZendeLia.Receiver.Core.Services;
 
 namespace ZendeLia.Receiver.Tests;
 

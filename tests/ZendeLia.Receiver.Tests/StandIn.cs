@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Headless;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;

@@ -6,8 +6,8 @@ using ZendeLia.Receiver.Core.Services;
 namespace ZendeLia.Receiver.Tests;
 
 /// <summary>
-/// Jobs 11 (settings), 12 (received files and tabs) and 13 (updates) of the plan, through the view
-/// model composed as the app composes it, against the stand-in.
+/// Settings, received files and tabs, and updates, through the view model composed as the app
+/// composes it, against the stand-in.
 /// </summary>
 public class MainWindowViewModelTests
 {

@@ -14,8 +14,9 @@ public class ReceiverBridgeTests
     private static readonly HttpClient Http = new();
 
     /// <summary>
-    /// Jobs 5, 6 and 7 through the app's own services, the headless browser and the stand-in page:
-    /// the licence check of the view model is left out, as the agent sits behind it.
+    /// Start and stop, P2P files and chat through the app's own services, the headless browser and
+    /// the stand-in page: the licence check of the view model is left out, as the agent sits behind
+    /// it.
     /// </summary>
     [Fact]
     public async Task Receiver_SavesQueuedFilesAndCarriesChat_BothWays()
